@@ -1,0 +1,207 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace UmUpgrader.Tests
+{
+	// Runs the built UmUpgrader.exe under mono in a temp folder, against a temp folder served on 127.0.0.1.
+	public class UmUpgraderTests : IDisposable
+	{
+		static readonly string BUILT = Path.GetFullPath (Path.Combine (AppContext.BaseDirectory, "../../../../../src/UmUpgrader/bin/Debug/net48"));
+		readonly string root = Directory.CreateTempSubdirectory ("umupgrader").FullName;
+		readonly string work, srv, uri;
+		readonly HttpListener listener = new HttpListener ();
+		readonly List<string> requests = new List<string> ();
+
+		public UmUpgraderTests ()
+		{
+			work = Directory.CreateDirectory (Path.Combine (root, "work")).FullName;
+			srv = Directory.CreateDirectory (Path.Combine (root, "srv")).FullName;
+			foreach (string f in new[] { "UmUpgrader.exe", "UmUpgrader.exe.config" })
+				File.Copy (Path.Combine (BUILT, f), Path.Combine (work, f));
+			TcpListener tcp = new TcpListener (IPAddress.Loopback, 0);
+			tcp.Start ();
+			uri = "http://127.0.0.1:" + ((IPEndPoint)tcp.LocalEndpoint).Port + "/";
+			tcp.Stop ();
+			listener.Prefixes.Add (uri);
+			listener.Start ();
+			new Thread (Serve) { IsBackground = true }.Start ();
+		}
+
+		void Serve ()
+		{
+			while (true) {
+				HttpListenerContext ctx;
+				try {
+					ctx = listener.GetContext ();
+				} catch (Exception) {
+					return;
+				}
+				string name = ctx.Request.Url.AbsolutePath.TrimStart ('/');
+				lock (requests)
+					requests.Add (name);
+				string file = Path.Combine (srv, name);
+				if (File.Exists (file)) {
+					byte[] data = File.ReadAllBytes (file);
+					ctx.Response.ContentLength64 = data.Length;
+					ctx.Response.OutputStream.Write (data, 0, data.Length);
+				} else {
+					ctx.Response.StatusCode = 404;
+				}
+				ctx.Response.Close ();
+			}
+		}
+
+		public void Dispose ()
+		{
+			listener.Close ();
+			try {
+				Directory.Delete (root, true);
+			} catch (IOException) {
+			}
+		}
+
+		string Run (string args, string exe = "UmUpgrader.exe")
+		{
+			ProcessStartInfo psi = new ProcessStartInfo ("mono", exe + " " + args) { WorkingDirectory = work, RedirectStandardInput = true, RedirectStandardOutput = true };
+			psi.Environment ["LANG"] = "C.UTF-8";
+			using Process p = Process.Start (psi);
+			p.StandardInput.Close ();
+			Task<string> output = p.StandardOutput.ReadToEndAsync ();
+			Assert.True (output.Wait (120000), "UmUpgrader did not end");
+			return output.Result;
+		}
+
+		static void WaitFor (Func<bool> done)
+		{
+			for (int i = 0; i < 600 && !done (); i++)
+				Thread.Sleep (100);
+			Assert.True (done ());
+		}
+
+		static string App (string name, string version, int build, string files, string install = "", string run = "")
+		{
+			return $"{{\"Appname\":\"{name}\",\"Version\":\"{version}\",\"Build\":{build},\"Files\":[{files}],\"InstallActions\":[{install}],\"RunActions\":[{run}]}}";
+		}
+
+		static string Act (string action, string data)
+		{
+			return $"{{\"Action\":\"{action}\",\"Data\":\"{data}\",\"Message\":\"{action}\"}}";
+		}
+
+		// A file a.txt served, and its entry in Files.
+		string FileA (string path = "a.txt")
+		{
+			File.WriteAllText (Path.Combine (srv, "a.txt"), "A");
+			return $"{{\"Download\":\"{uri}a.txt\",\"Path\":\"{path}\"}}";
+		}
+
+		void Publish (string name, string json)
+		{
+			File.WriteAllText (Path.Combine (srv, name), json);
+		}
+
+		string Installed (string version, int build)
+		{
+			string app = Directory.CreateDirectory (Path.Combine (work, "app")).FullName;
+			File.WriteAllText (Path.Combine (app, "version.json"), App ("Demo", version, build, ""));
+			File.WriteAllText (Path.Combine (app, "old.txt"), "");
+			return app;
+		}
+
+		[Theory]
+		[InlineData ("help")]
+		[InlineData ("-h")]
+		[InlineData ("--help")]
+		[InlineData ("/?")]
+		public void HelpPrintsUsageWithVersion (string arg)
+		{
+			Assert.Contains ("UmUpgrader Version: 1.0.13", Run (arg));
+		}
+
+		[Fact]
+		public void InstallDownloadsFilesAndRunsInstallActions ()
+		{
+			string zip = Directory.CreateDirectory (Path.Combine (root, "zip", "dir")).Parent.FullName;
+			File.WriteAllText (Path.Combine (zip, "keep.txt"), "");
+			File.WriteAllText (Path.Combine (zip, "gone.txt"), "");
+			File.WriteAllText (Path.Combine (zip, "dir", "in.txt"), "");
+			ZipFile.CreateFromDirectory (zip, Path.Combine (srv, "pack.zip"));
+			string json = App ("Demo", "1.0.0", 1, FileA ("sub/a.txt") + $",{{\"Download\":\"{uri}pack.zip\",\"Path\":\"pack.zip\"}}",
+				Act ("unzip", "pack.zip") + "," + Act ("delete", "gone.txt") + "," + Act ("deleteDir", "dir") + "," + Act ("bogus", "x"));
+			Publish ("v.json", json);
+
+			string output = Run (uri + "v.json app");
+			string app = Path.Combine (work, "app");
+			Assert.Equal ("A", File.ReadAllText (Path.Combine (app, "sub", "a.txt")));
+			Assert.True (File.Exists (Path.Combine (app, "keep.txt")));
+			Assert.False (File.Exists (Path.Combine (app, "gone.txt")));
+			Assert.False (Directory.Exists (Path.Combine (app, "dir")));
+			Assert.Contains ("不支持的指令: bogus x", output);
+			Assert.Equal (json, File.ReadAllText (Path.Combine (app, "version.json")));
+			Assert.False (Directory.Exists (app + ".tmp"));
+		}
+
+		[Theory]
+		[InlineData ("1.9.0", 5, "1.10.0", 1)]
+		[InlineData ("2.0.0", 1, "2.0.0", 2)]
+		public void UpdateReplacesOlderAppKeepingItUnderItsVersion (string oldVersion, int oldBuild, string version, int build)
+		{
+			Installed (oldVersion, oldBuild);
+			Publish ("v.json", App ("Demo", version, build, FileA ()));
+			Run (uri + "v.json app");
+			Assert.True (File.Exists (Path.Combine (work, "app", "a.txt")));
+			Assert.True (File.Exists (Path.Combine (work, $"app_{oldVersion}_{oldBuild}", "old.txt")));
+		}
+
+		[Theory]
+		[InlineData ("1.9.0", 2)]
+		[InlineData ("1.10.0", 1)]
+		public void CurrentAppIsNotDownloaded (string installedVersion, int installedBuild)
+		{
+			Installed (installedVersion, installedBuild);
+			Publish ("v.json", App ("Demo", "1.9.0", 2, FileA ()));
+			Assert.Contains ("您已经是最新版本了！", Run (uri + "v.json app"));
+			Assert.DoesNotContain ("a.txt", requests);
+			Assert.Single (Directory.GetDirectories (work));
+		}
+
+		[Fact]
+		public void ForceReinstallsCurrentAppKeepingItUnderTimestamp ()
+		{
+			Installed ("1.0.0", 1);
+			Publish ("v.json", App ("Demo", "1.0.0", 1, FileA ()));
+			Run ("--force " + uri + "v.json app");
+			Assert.True (File.Exists (Path.Combine (work, "app", "a.txt")));
+			string kept = Assert.Single (Directory.GetDirectories (work, "app_*"));
+			Assert.Matches (@"app_\d{8}_\d{6}$", kept);
+			Assert.True (File.Exists (Path.Combine (kept, "old.txt")));
+		}
+
+		[Fact]
+		public void UnfetchableVersionUriWaitsForKeyUnlessNoNeedWait ()
+		{
+			string output = Run (uri + "missing.json app");
+			Assert.Contains ("无法下载文件!", output);
+			Assert.Contains ("按任意键退出...", output);
+			output = Run ("--no-need-wait " + uri + "missing.json app");
+			Assert.Contains ("无法下载文件!", output);
+			Assert.DoesNotContain ("按任意键退出...", output);
+		}
+
+		[Fact]
+		public void MissingTargetInstallsBesideExeUnderAppname ()
+		{
+			Publish ("v.json", App ("Demo", "1.0.0", 1, FileA ()));
+			Run (uri + "v.json");
+			Assert.True (File.Exists (Path.Combine (work, "Demo", "a.txt")));
+		}
+	}
+}
