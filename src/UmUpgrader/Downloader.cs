@@ -212,7 +212,7 @@ namespace UmUpgrader
 				case "run":
 
 					ProcessStartInfo psi = new ProcessStartInfo ();
-					psi.FileName = action.Data;
+					psi.FileName = Path.GetFullPath (Path.Combine (appRoot, action.Data));
 					psi.WorkingDirectory = appRoot;
 					Logger.D ("运行", action.Data, appRoot);
 					if (Process.Start (psi) == null) {

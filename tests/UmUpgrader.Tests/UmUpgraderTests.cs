@@ -186,6 +186,21 @@ namespace UmUpgrader.Tests
 		}
 
 		[Fact]
+		public void RunActionStartsProgramOfAppFolderAndGoesOnAfterFailure ()
+		{
+			string app = Installed ("1.0.0", 1);
+			string probe = Path.Combine (Directory.CreateDirectory (Path.Combine (app, "bin")).FullName, "probe.sh");
+			File.WriteAllText (probe, "#!/bin/sh\npwd > cwd.txt\n");
+			File.SetUnixFileMode (probe, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+			Publish ("v.json", App ("Demo", "1.0.0", 1, "", "", Act ("run", "bin/probe.sh") + "," + Act ("run", "missing.sh")));
+			string output = Run (uri + "v.json app");
+			Assert.Contains ("执行指令失败", output);
+			Assert.Contains ("运行结束", output);
+			WaitFor (() => File.Exists (Path.Combine (app, "cwd.txt")));
+			Assert.Equal (app, File.ReadAllText (Path.Combine (app, "cwd.txt")).Trim ());
+		}
+
+		[Fact]
 		public void UnfetchableVersionUriWaitsForKeyUnlessNoNeedWait ()
 		{
 			string output = Run (uri + "missing.json app");
