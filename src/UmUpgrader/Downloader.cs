@@ -15,7 +15,7 @@ namespace UmUpgrader
 		public const string VERSION = "1.0.13";
 
 		public const string VERSION_FILE = "version.json";
-		public const string SELF_UPDATE_VERSION_URI = "https://updates.example/app/win/uuversion.json";
+		public static readonly string SELF_UPDATE_VERSION_URI = Program.DEFAULT_VER_SERVER_URI + "uuversion.json";
 
 		public const string SELF_UPDATE_MARK_FILE = "need-self-update.txt";
 

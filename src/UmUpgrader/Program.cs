@@ -3,13 +3,14 @@ using System.IO;
 using System.Collections.Generic;
 using System.Threading;
 using System.Security.Cryptography;
+using System.Configuration;
 
 namespace UmUpgrader
 {
 	class Program
 	{
 		static string EXENAME = AppDomain.CurrentDomain.FriendlyName;
-		const string DEFAULT_VER_SERVER_URI = "https://updates.example/app/win/";
+		public static readonly string DEFAULT_VER_SERVER_URI = ConfigurationManager.AppSettings ["VerServerUri"];
 		static string DEFAULT_VER_URI = DEFAULT_VER_SERVER_URI + (EXENAME.Contains("update") ? EXENAME.Split(new string[]{"update"}, 2, StringSplitOptions.None)[0] + "update.json" : EXENAME.Replace(".exe", ".json"));
 
 		static string verUri = null;

@@ -24,15 +24,21 @@ namespace UmUpgrader.Tests
 		{
 			work = Directory.CreateDirectory (Path.Combine (root, "work")).FullName;
 			srv = Directory.CreateDirectory (Path.Combine (root, "srv")).FullName;
-			foreach (string f in new[] { "UmUpgrader.exe", "UmUpgrader.exe.config" })
-				File.Copy (Path.Combine (BUILT, f), Path.Combine (work, f));
+			File.Copy (Path.Combine (BUILT, "UmUpgrader.exe"), Path.Combine (work, "UmUpgrader.exe"));
 			TcpListener tcp = new TcpListener (IPAddress.Loopback, 0);
 			tcp.Start ();
 			uri = "http://127.0.0.1:" + ((IPEndPoint)tcp.LocalEndpoint).Port + "/";
 			tcp.Stop ();
+			Configure ("UmUpgrader.exe");
 			listener.Prefixes.Add (uri);
 			listener.Start ();
 			new Thread (Serve) { IsBackground = true }.Start ();
+		}
+
+		// The exe's settings, with the update server pointed at this test's server.
+		void Configure (string exe)
+		{
+			File.WriteAllText (Path.Combine (work, exe + ".config"), $"<configuration><appSettings><add key=\"VerServerUri\" value=\"{uri}\"/></appSettings></configuration>");
 		}
 
 		void Serve ()
@@ -123,7 +129,9 @@ namespace UmUpgrader.Tests
 		[InlineData ("/?")]
 		public void HelpPrintsUsageWithVersion (string arg)
 		{
-			Assert.Contains ("UmUpgrader Version: 1.0.13", Run (arg));
+			string output = Run (arg);
+			Assert.Contains ("UmUpgrader Version: 1.0.13", output);
+			Assert.Contains (uri + "UmUpgrader.json", output);
 		}
 
 		[Fact]
@@ -212,11 +220,36 @@ namespace UmUpgrader.Tests
 		}
 
 		[Fact]
-		public void MissingTargetInstallsBesideExeUnderAppname ()
+		public void NoArgumentsInstallsDefaultAppBesideExe ()
 		{
-			Publish ("v.json", App ("Demo", "1.0.0", 1, FileA ()));
-			Run (uri + "v.json");
+			Publish ("UmUpgrader.json", App ("Demo", "1.0.0", 1, FileA ()));
+			Run ("");
 			Assert.True (File.Exists (Path.Combine (work, "Demo", "a.txt")));
+
+			File.Copy (Path.Combine (work, "UmUpgrader.exe"), Path.Combine (work, "demoupdate-v2.exe"));
+			Configure ("demoupdate-v2.exe");
+			Publish ("demoupdate.json", App ("Demo2", "1.0.0", 1, FileA ()));
+			Run ("", "demoupdate-v2.exe");
+			Assert.True (File.Exists (Path.Combine (work, "Demo2", "a.txt")));
+		}
+
+		[Fact]
+		public void SelfUpdateReplacesExeThenInstallsDefaultApp ()
+		{
+			string exe = Path.Combine (work, "UmUpgrader.exe");
+			string self = $"{{\"Download\":\"{uri}new.exe\",\"Path\":\"$EXENAME\"}}";
+			Publish ("uuversion.json", App ("UmUpgrader", "1.0.13", 0, self));
+			Assert.Contains ("您已经是最新版本了！", Run ("self-update"));
+			Assert.DoesNotContain ("new.exe", requests);
+
+			byte[] served = [.. File.ReadAllBytes (exe), 0];
+			File.WriteAllBytes (Path.Combine (srv, "new.exe"), served);
+			Publish ("uuversion.json", App ("UmUpgrader", "1.0.14", 0, self));
+			Publish ("UmUpgrader.json", App ("Demo", "1.0.0", 1, FileA ()));
+			Run ("self-update");
+			WaitFor (() => File.Exists (Path.Combine (work, "Demo", "version.json")));
+			Assert.Equal (served, File.ReadAllBytes (exe));
+			Assert.False (Directory.Exists (Path.Combine (work, "self.tmp")));
 		}
 	}
 }
