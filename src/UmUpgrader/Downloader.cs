@@ -4,6 +4,7 @@ using System.Net;
 using System.Diagnostics;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
 using System.IO.Compression;
 using System.Security.Cryptography;
 
@@ -243,9 +244,14 @@ namespace UmUpgrader
 				}
 				string localPath = Path.Combine (path, fpath);
 				DownloadFile (f.Download, localPath);
-
-
-
+				if (!string.IsNullOrEmpty (f.Checksum)) {
+					using (SHA256 sha = SHA256.Create ())
+					using (FileStream stream = File.OpenRead (localPath)) {
+						if (BitConverter.ToString (sha.ComputeHash (stream)).Replace ("-", "") != f.Checksum.ToUpperInvariant ()) {
+							throw new WebException ("文件校验失败: " + f.Download);
+						}
+					}
+				}
 			}
 
 			Logger.I ("所有文件下载完成。");
@@ -261,12 +267,13 @@ namespace UmUpgrader
 				Directory.CreateDirectory (dir);
 			}
 			Logger.D ("下载文件", uri, "到", path);
-			webclient.DownloadFileAsync (new Uri (uri), path);
+			Task download = webclient.DownloadFileTaskAsync (new Uri (uri), path);
 
 			while (webclient.IsBusy)
 			{
 				Thread.Sleep(1000);
 			}
+			download.GetAwaiter ().GetResult ();
 			
 
 		}

@@ -5,6 +5,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -217,6 +219,24 @@ namespace UmUpgrader.Tests
 			output = Run ("--no-need-wait " + uri + "missing.json app");
 			Assert.Contains ("无法下载文件!", output);
 			Assert.DoesNotContain ("按任意键退出...", output);
+		}
+
+		[Fact]
+		public void MissingOrTamperedFileKeepsInstalledApp ()
+		{
+			string app = Installed ("1.0.0", 1), args = "--no-need-wait " + uri + "v.json app";
+			string sum = Convert.ToHexString (SHA256.HashData (Encoding.UTF8.GetBytes ("B"))).ToLowerInvariant ();
+			string b = FileA () + $",{{\"Download\":\"{uri}b.txt\",\"Path\":\"b.txt\"";
+			Publish ("v.json", App ("Demo", "1.0.1", 1, b + "}"));
+			Assert.Contains ("无法下载文件!", Run (args));
+			Assert.True (File.Exists (Path.Combine (app, "old.txt")));
+			File.WriteAllText (Path.Combine (srv, "b.txt"), "A");
+			Publish ("v.json", App ("Demo", "1.0.1", 1, b + $",\"Checksum\":\"{sum}\"}}"));
+			Assert.Contains ("文件校验失败", Run (args));
+			Assert.True (File.Exists (Path.Combine (app, "old.txt")));
+			File.WriteAllText (Path.Combine (srv, "b.txt"), "B");
+			Run (args);
+			Assert.Equal ("B", File.ReadAllText (Path.Combine (app, "b.txt")));
 		}
 
 		[Fact]
