@@ -22,7 +22,7 @@ namespace UmUpgrader
 			Downloader dl = new Downloader ();
 
 			bool force = false;
-			bool noNeedWait = true;
+			bool needWait = true;
 			//process for self update
 			if (File.Exists ("need-self-update.txt")) {
 				Thread.Sleep(500);
@@ -75,7 +75,7 @@ namespace UmUpgrader
 				}
 				if (arg == "--no-need-wait")
 				{
-					noNeedWait = false;
+					needWait = false;
 					continue;
 				}
 				if (!arg.StartsWith ("--"))
@@ -100,7 +100,7 @@ namespace UmUpgrader
 			}
 			catch (Exception)
 			{
-				if (noNeedWait) {
+				if (needWait) {
 					Logger.I ("按任意键退出...");
 
 					Console.ReadKey (true);
