@@ -24,12 +24,12 @@ namespace UmUpgrader
 			bool force = false;
 			bool needWait = true;
 			//process for self update
-			if (File.Exists ("need-self-update.txt")) {
+			if (File.Exists (Downloader.SELF_UPDATE_MARK_FILE)) {
 				Thread.Sleep(500);
-				string originFile = File.ReadAllText ("need-self-update.txt");
+				string originFile = File.ReadAllText (Downloader.SELF_UPDATE_MARK_FILE);
 
 				File.Copy(AppDomain.CurrentDomain.FriendlyName, originFile, true);
-				File.Delete ("need-self-update.txt");
+				File.Delete (Downloader.SELF_UPDATE_MARK_FILE);
 				Logger.I ("更新完成。");
 
 				UmAction action = new UmAction ();
