@@ -18,11 +18,10 @@ namespace UmUpgrader
 
 		public UmApp ReadFromJson(string json)
 		{
-			UmApp app = new UmApp();
 			MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(json));
 
 
-			DataContractJsonSerializer deserializer = new DataContractJsonSerializer(app.GetType());
+			DataContractJsonSerializer deserializer = new DataContractJsonSerializer(typeof(UmApp));
 			UmApp umapp = deserializer.ReadObject(stream) as UmApp;
 			stream.Close();
 			return umapp;
@@ -31,14 +30,14 @@ namespace UmUpgrader
 
 		public string WriteToJson(UmApp app)
 		{
-			MemoryStream stream1 = new MemoryStream();
+			MemoryStream stream = new MemoryStream();
 
 			DataContractJsonSerializer ser = new
 				DataContractJsonSerializer(typeof(UmApp));
-			ser.WriteObject(stream1, app);
+			ser.WriteObject(stream, app);
 
-			byte[] json = stream1.ToArray();
-			stream1.Close();
+			byte[] json = stream.ToArray();
+			stream.Close();
 			return Encoding.UTF8.GetString(json, 0, json.Length);
 		}
 	}
