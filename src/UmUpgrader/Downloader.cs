@@ -233,8 +233,6 @@ namespace UmUpgrader
 		{
 			Logger.I ("开始下载文件...");
 
-			string path = appRoot;
-
 			foreach(var f in umapp.Files)
 			{
 				string fpath = f.Path;
@@ -242,7 +240,7 @@ namespace UmUpgrader
 				{
 					fpath = AppDomain.CurrentDomain.FriendlyName;
 				}
-				string localPath = Path.Combine (path, fpath);
+				string localPath = Path.Combine (appRoot, fpath);
 				DownloadFile (f.Download, localPath);
 				if (!string.IsNullOrEmpty (f.Checksum)) {
 					using (SHA256 sha = SHA256.Create ())
